@@ -1,0 +1,205 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+
+namespace TelvaDex.ModbusRTU
+{
+    /// <summary>
+    /// Wraps one TcpClient connection and builds the Modbus TCP request frames sent over it.
+    /// Connect must succeed before any read or write method, since they all use _client directly.
+    /// </summary>
+    public class ModbusTCPComms
+    {
+        private TcpClient _client;
+
+        public void Connect(string address, int Port)
+        {
+            //have to put this in the try statement so the
+            //exception can be caught
+            int port = Port;
+            try
+            {
+                _client = new TcpClient(address, port);
+            }
+            catch
+            {
+                // Any connection failure is rethrown as a plain Exception, so callers only learn
+                // that the connect failed, not why.
+                throw new System.Exception();
+            }
+        }
+
+        public void Close()
+        {
+            _client.Close();
+        }
+
+        /// <summary>
+        /// Builds a 12-byte read request: transaction id, protocol id and length (2 bytes each),
+        /// unit id, function code, start address and register count (2 bytes each).
+        /// </summary>
+        public byte[] ReadRegisterFormat(Int16 TransactionID, Int16 ProtocalID,
+            Byte UnitID, Int16 StartAddress, Int16 RegisterQty, 
+            ModbusRegisterInfo.ModbusRegisterType RegisterType)
+        {
+            //FunctionCode 4 = Read input registers
+            //FunctionCode 3 = Read holding registers
+
+            Int16 TIU = TransactionID;
+            Int16 PI = ProtocalID;
+            // The length counts the bytes after this field: unit id 1 + function code 1 + start
+            // address 2 + quantity 2 = 6.
+            Int16 L = 6;
+            Byte UI = UnitID;
+            Byte FC = getFunctionCode(RegisterType);
+            Int16 SA = StartAddress;
+            Int16 RQ = RegisterQty;
+
+            //record the data in a stream
+            MemoryStream strm = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(strm);
+
+            // HostToNetworkOrder makes each Int16 big-endian, as Modbus TCP expects. Single bytes
+            // need no swap.
+            writer.Write(IPAddress.HostToNetworkOrder(TIU));
+            writer.Write(IPAddress.HostToNetworkOrder(PI));
+            writer.Write(IPAddress.HostToNetworkOrder(L));
+            writer.Write(UI);
+            writer.Write(FC);
+            writer.Write(IPAddress.HostToNetworkOrder(SA));
+            writer.Write(IPAddress.HostToNetworkOrder(RQ));
+
+            writer.Flush();
+
+            return strm.ToArray();
+        }
+
+        /// <summary>
+        /// Sends one read request and returns the response buffer. The buffer is always
+        /// ResponseLength bytes long.
+        /// </summary>
+        public byte[] ReadRegisters(Int16 TransactionID, Int16 protocalID, 
+            Byte UnitID, Int16 StartAddress, Int16 RegisterQty, Int16 ResponseLength, 
+            ModbusRegisterInfo.ModbusRegisterType RegisterType)
+        {
+            NetworkStream strm = _client.GetStream();
+            byte[] writeBuffer;
+
+            writeBuffer = ReadRegisterFormat(TransactionID, protocalID, UnitID, StartAddress, RegisterQty, RegisterType);
+            strm.Write(writeBuffer, 0, writeBuffer.Length);
+
+            byte[] readBuffer = new byte[ResponseLength];
+            // A single Read may return fewer bytes than asked for. Any unfilled tail stays zero
+            // and is returned as if it were data.
+            strm.Read(readBuffer, 0, readBuffer.Length);
+
+            MemoryStream connectStrm = new MemoryStream(readBuffer);
+
+            return connectStrm.ToArray();
+        }
+
+        /// <summary>
+        /// Same 12-byte layout as the read frame, but the caller supplies the length and function
+        /// code. The last field carries the value to write instead of a count.
+        /// </summary>
+        public byte[] WriteHoldingRegistersFormat(Int16 TransactionID, Int16 ProtocalID,
+            Int16 Length, Byte UnitID, Byte FunctionCode, Int16 StartAddress, Int16 RegisterValues)
+        {
+            //FunctionCode 4 = Read input registers
+            //FunctionCode 3 = Read holding registers
+
+            Int16 TIU = TransactionID;
+            Int16 PI = ProtocalID;
+            Int16 L = Length;
+            Byte UI = UnitID;
+            Byte FC = FunctionCode;
+            Int16 SA = StartAddress;
+            Int16 RQ = RegisterValues;
+
+            //record the data in a stream
+            MemoryStream strm = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(strm);
+
+            writer.Write(IPAddress.HostToNetworkOrder(TIU));
+            writer.Write(IPAddress.HostToNetworkOrder(PI));
+            writer.Write(IPAddress.HostToNetworkOrder(L));
+            writer.Write(UI);
+            writer.Write(FC);
+            writer.Write(IPAddress.HostToNetworkOrder(SA));
+            writer.Write(IPAddress.HostToNetworkOrder(RQ));
+
+            writer.Flush();
+
+            return strm.ToArray();
+        }
+
+        public byte[] WriteHoldingRegister(Int16 TransactionID, Int16 protocalID,
+             Int16 Length, Byte UnitID, Byte FunctionCode, Int16 StartAddress, Int16 RegisterValue,
+             Int16 ResponseLength)
+        {
+            NetworkStream strm = _client.GetStream();
+            byte[] writeBuffer = WriteHoldingRegistersFormat(TransactionID, protocalID, Length, UnitID,
+                FunctionCode, StartAddress, RegisterValue);
+
+            strm.Write(writeBuffer, 0, writeBuffer.Length);
+
+            byte[] readBuffer = new byte[ResponseLength];
+            strm.Read(readBuffer, 0, readBuffer.Length);
+
+            MemoryStream connectStrm = new MemoryStream(readBuffer);
+
+            return connectStrm.ToArray();
+
+        }
+        
+        /// <summary>
+        /// Reuses the holding-register frame builder, so the coil address and value go into the
+        /// same two 2-byte fields.
+        /// </summary>
+        public byte[] WriteSingleCoil(Int16 TransactionID, Int16 protocalID,
+            Int16 Length, Byte UnitID, Byte FunctionCode, Int16 OutputAddress,
+            Int16 OutputValue, Int16 ResponseLength)
+        {
+            NetworkStream strm = _client.GetStream();
+            byte[] writeBuffer = WriteHoldingRegistersFormat(TransactionID, protocalID, Length, UnitID,
+                FunctionCode, OutputAddress, OutputValue);
+
+            strm.Write(writeBuffer, 0, writeBuffer.Length);
+
+            byte[] readBuffer = new byte[ResponseLength];
+            strm.Read(readBuffer, 0, readBuffer.Length);
+
+            MemoryStream connectStrm = new MemoryStream(readBuffer);
+
+            return connectStrm.ToArray();
+        }
+
+        /// <summary>
+        /// Any register type not matched below keeps function code 3.
+        /// </summary>
+        public Byte getFunctionCode(ModbusRegisterInfo.ModbusRegisterType RegisterType)
+        {
+            //defalut value
+            byte FunctionCode = 3;
+            //if holding register
+            if (RegisterType == ModbusRegisterInfo.ModbusRegisterType.HoldingRegister)
+            {
+                FunctionCode = 3;
+            }
+            //if input register
+            if (RegisterType == ModbusRegisterInfo.ModbusRegisterType.InputRegister)
+            {
+                FunctionCode = 4;
+            }
+            //if coil
+            if (RegisterType == ModbusRegisterInfo.ModbusRegisterType.Coil)
+            {
+                // Coil maps to function code 2 here.
+                FunctionCode = 2;
+            }
+            return FunctionCode;
+        }
+    }
+}
