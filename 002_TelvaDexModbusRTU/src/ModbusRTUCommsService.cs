@@ -608,18 +608,18 @@ namespace TelvaDex.ModbusRTU
                             _modbusRegisters[_currentRegisterCount].registerValue = convertValueFromReturnedBytes(responseArray, _modbusRegisters[_currentRegisterCount].DataValueType, _modbusRegisters[_currentRegisterCount].ByteOffset);
                         }
 
+                        // A frame that passed the check clears the error state and count. A value
+                        // that converted to double.MinValue then reports a conversion error.
+                        _modbusRegisters[_currentRegisterCount].CommError = false;
+                        _modbusRegisters[_currentRegisterCount].readErrorCount = 0;
+                        _modbusRegisters[_currentRegisterCount].ModbusRegisterErrorType = ModbusRegisterInfo.CommErrorType.None;
+                        _modbusRegisters[_currentRegisterCount].errorInfo = "";
+
                         //error in converting the bytes to the expected datatype
                         if (_modbusRegisters[_currentRegisterCount].registerValue == double.MinValue)
                         {
                             _modbusRegisters[_currentRegisterCount].ModbusRegisterErrorType = ModbusRegisterInfo.CommErrorType.ValueConversionError;
                         }
-
-                        // A frame that passed the check clears the error state and count. This
-                        // happens even when the value converted to double.MinValue.
-                        _modbusRegisters[_currentRegisterCount].CommError = false;
-                        _modbusRegisters[_currentRegisterCount].readErrorCount = 0;
-                        _modbusRegisters[_currentRegisterCount].ModbusRegisterErrorType = ModbusRegisterInfo.CommErrorType.None;
-                        _modbusRegisters[_currentRegisterCount].errorInfo = "";
                     }
                     else
                     {
@@ -807,7 +807,7 @@ namespace TelvaDex.ModbusRTU
 
             try
             {
-                if (dataValueType == ModbusRegisterInfo.ModbusDataValueType.Bit)
+                if (dataValueType == ModbusRegisterInfo.ModbusDataValueType.Bool)
                 {
                     if (tmpReturnedBytes.Length >= 1)
                     {
@@ -939,9 +939,7 @@ namespace TelvaDex.ModbusRTU
                 {
                     if (tmpReturnedBytes.Length >= 1)
                     {
-                        // Convert.ToSByte throws for bytes above 127, and the catch below turns
-                        // that into double.MinValue.
-                        sbyte b = Convert.ToSByte(tmpReturnedBytes[0]);
+                        sbyte b = unchecked((sbyte)tmpReturnedBytes[0]);
                         returnValue = b;
                     }
                     else

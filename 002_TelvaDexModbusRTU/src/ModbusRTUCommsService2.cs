@@ -545,8 +545,7 @@ namespace TelvaDex.ModbusRTU
                 if ((_responseBytes.Count - 3) >= (_currentNumberOfBytesToRead + 2))
                 {
                     byte[] bytes = _responseBytes.ToArray();
-                    // Always true, so the CRC-failure branch below is never taken.
-                    bool CRCOk = true;
+                    bool CRCOk = _modbusRTUComms.checkResponceCrcLrc(bytes);
 
 
 
@@ -736,7 +735,7 @@ namespace TelvaDex.ModbusRTU
             double returnValue = Double.MinValue;
             try
             {
-                if (dataValueType == ModbusRegisterInfo.ModbusDataValueType.Boolean)
+                if (dataValueType == ModbusRegisterInfo.ModbusDataValueType.Bool)
                 {
                     if (bytesToConvert.Length >= 1)
                     {
@@ -816,6 +815,31 @@ namespace TelvaDex.ModbusRTU
                     }
 
                 }
+                if (dataValueType == ModbusRegisterInfo.ModbusDataValueType.Int32Swapped)
+                {
+                    if (bytesToConvert.Length >= 4)
+                    {
+                        byte[] suitableBytes = new byte[4];
+                        for (int i = 0; i < 4; i++)
+                        {
+                            suitableBytes[i] = bytesToConvert[i];
+                        }
+                        suitableBytes = changeBytesToNetworkOrder(suitableBytes);
+                        // The device sends the low 16-bit word first: wire bytes C D A B decode as
+                        // the value A B C D.
+                        byte[] swappedBytes = new byte[4];
+                        swappedBytes[0] = suitableBytes[2];
+                        swappedBytes[1] = suitableBytes[3];
+                        swappedBytes[2] = suitableBytes[0];
+                        swappedBytes[3] = suitableBytes[1];
+                        returnValue = Convert.ToDouble(BitConverter.ToInt32(swappedBytes, 0));
+                    }
+                    else
+                    {
+                        returnValue = Double.MinValue;
+                    }
+
+                }
                 if (dataValueType == ModbusRegisterInfo.ModbusDataValueType.Int64)
                 {
                     if (bytesToConvert.Length >= 8)
@@ -838,9 +862,7 @@ namespace TelvaDex.ModbusRTU
                 {
                     if (bytesToConvert.Length >= 1)
                     {
-                        // Convert.ToSByte throws for bytes above 127, so negative values end up as
-                        // Double.MinValue.
-                        sbyte value = Convert.ToSByte(bytesToConvert[0]);
+                        sbyte value = unchecked((sbyte)bytesToConvert[0]);
                         returnValue = Convert.ToDouble(value);
                     }
                     else
@@ -919,6 +941,31 @@ namespace TelvaDex.ModbusRTU
                         }
                         suitableBytes = changeBytesToNetworkOrder(suitableBytes);
                         returnValue = Convert.ToDouble(BitConverter.ToUInt32(suitableBytes, 0));
+                    }
+                    else
+                    {
+                        returnValue = Double.MinValue;
+                    }
+
+                }
+                if (dataValueType == ModbusRegisterInfo.ModbusDataValueType.UInt32Swapped)
+                {
+                    if (bytesToConvert.Length >= 4)
+                    {
+                        byte[] suitableBytes = new byte[4];
+                        for (int i = 0; i < 4; i++)
+                        {
+                            suitableBytes[i] = bytesToConvert[i];
+                        }
+                        suitableBytes = changeBytesToNetworkOrder(suitableBytes);
+                        // The device sends the low 16-bit word first: wire bytes C D A B decode as
+                        // the value A B C D.
+                        byte[] swappedBytes = new byte[4];
+                        swappedBytes[0] = suitableBytes[2];
+                        swappedBytes[1] = suitableBytes[3];
+                        swappedBytes[2] = suitableBytes[0];
+                        swappedBytes[3] = suitableBytes[1];
+                        returnValue = Convert.ToDouble(BitConverter.ToUInt32(swappedBytes, 0));
                     }
                     else
                     {
