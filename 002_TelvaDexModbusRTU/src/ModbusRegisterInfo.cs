@@ -40,8 +40,8 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
             public ModbusDataValueType DataValueType { get; set; }
         /// <summary>
-        /// Int32Swapped and UInt32Swapped have no case in the converter, so they always read as
-        /// double.MinValue.
+        /// Int32Swapped, UInt32Swapped and SingleFloatSwapped are sent with the low 16-bit word
+        /// first.
         /// </summary>
         public enum ModbusDataValueType { Bool, Byte, Sbyte, Int16,UInt16, Int32, Int32Swapped, UInt32, 
             UInt32Swapped, Int64, UInt64, SingleFloat, SingleFloatSwapped, DoubleFloat, ASCII };

@@ -36,6 +36,9 @@ namespace TelvaDex.ModbusRTU
         private DateTime _lastSent;
         private DateTime _waitTimeStart;
 
+        public string _ipAddress { get; set; }
+        public int _port { get; set; }
+
         public ModbusTCPCommsService()
         {
             // Both timers are created stopped (Infinite) and only started by start().
@@ -48,6 +51,8 @@ namespace TelvaDex.ModbusRTU
 
         public void start(string IPAddress, int Port)
         {
+            _ipAddress = IPAddress;
+            _port = Port;
             _modbusTCPComms = new ModbusTCPComms();
             _threadingTimerForceStop = false;
             //just incase we are holding over incorrect data from a 
@@ -93,6 +98,16 @@ namespace TelvaDex.ModbusRTU
 
         public void stop()
         {
+            // Set before the timers are stopped so a pass already running does not re-arm a timer.
+            _threadingTimerForceStop = true;
+            _threadingTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            _reconnectTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            //cant close the connection until the pass ends
+            Thread.Sleep(1000);
+            if (!checkForCommError())
+            {
+                _modbusTCPComms.Close();
+            }
         }
 
         public void addModbusReadRegister(string name, byte deviceAddress, short registerAddress, ModbusRegisterInfo.ModbusRegisterType registerType,
@@ -178,10 +193,18 @@ namespace TelvaDex.ModbusRTU
 
         private void TryReConnect()
         {
+            //turn off autoreset
+            _reconnectTimer.Change(Timeout.Infinite, Timeout.Infinite);
+
+            //only restart if the user did not request a stop
+            if (!_threadingTimerForceStop)
+            {
+                start(_ipAddress, _port);
+            }
         }
 
         /// <summary>
-        /// Stopping the timer on entry means a pass runs only once. It is not restarted here.
+        /// Stops the timer on entry and re-arms it at the end of the pass unless stopped.
         /// </summary>
         private void ReadValuesModbusTCP()
         {
@@ -247,6 +270,11 @@ namespace TelvaDex.ModbusRTU
                     }
                 }
             }
+
+            if (!_threadingTimerForceStop)
+            {
+                _threadingTimer.Change(100, 100);
+            }
         }
 
         #endregion
@@ -256,6 +284,7 @@ namespace TelvaDex.ModbusRTU
 
         public void start()
         {
+            start(_ipAddress, _port);
         }
 
         #endregion

@@ -193,6 +193,34 @@ namespace TelvaDex.ModbusRTU
                         returnValue = double.MinValue;
                         break;
                     }
+                //if data value is int32 swapped
+                //and there is enough bytes to convert
+                //then convert the byte to an int32, which then gets converted to a double
+                case ModbusRegisterInfo.ModbusDataValueType.Int32Swapped:
+                    if (newByteArray.Length >= 4)
+                    {
+                        byte[] tempByteArr = new byte[4];
+                        for (int i = 0; i < 4; i++)
+                        {
+                            tempByteArr[i] = newByteArray[i];
+                        }
+                        // The device sends the low 16-bit word first: wire bytes A B C D are read
+                        // as the value C D A B.
+                        tempByteArr = changeBytesToNetworkOrder(tempByteArr);
+                        byte[] returnByteArr = new byte[4];
+                        returnByteArr[0] = tempByteArr[2];
+                        returnByteArr[1] = tempByteArr[3];
+                        returnByteArr[2] = tempByteArr[0];
+                        returnByteArr[3] = tempByteArr[1];
+
+                        returnValue = BitConverter.ToInt32(returnByteArr, 0);
+                        break;
+                    }
+                    else
+                    {
+                        returnValue = double.MinValue;
+                        break;
+                    }
                 //if data value is int64
                 //and there is enough bytes to convert
                 //then convert the byte to an int64, which then gets converted to a double
@@ -219,9 +247,7 @@ namespace TelvaDex.ModbusRTU
                 case ModbusRegisterInfo.ModbusDataValueType.Sbyte:
                     if (newByteArray.Length >= 1)
                     {
-                        // Convert.ToSByte throws for bytes above 127. The catch then turns the
-                        // result into double.MinValue, so only 0 to 127 come through.
-                        sbyte tempSByte = Convert.ToSByte(newByteArray[0]);
+                        sbyte tempSByte = unchecked((sbyte)newByteArray[0]);
                         returnValue = tempSByte;
                         break;
                     }
@@ -309,6 +335,34 @@ namespace TelvaDex.ModbusRTU
                         }
                         tempByteArr = changeBytesToNetworkOrder(tempByteArr);
                         returnValue = BitConverter.ToUInt32(tempByteArr, 0);
+                        break;
+                    }
+                    else
+                    {
+                        returnValue = double.MinValue;
+                        break;
+                    }
+                //if data value is uint32 swapped
+                //and there is enough bytes to convert
+                //then convert the byte to an uint32, which then gets converted to a double
+                case ModbusRegisterInfo.ModbusDataValueType.UInt32Swapped:
+                    if (newByteArray.Length >= 4)
+                    {
+                        byte[] tempByteArr = new byte[4];
+                        for (int i = 0; i < 4; i++)
+                        {
+                            tempByteArr[i] = newByteArray[i];
+                        }
+                        // The device sends the low 16-bit word first: wire bytes A B C D are read
+                        // as the value C D A B.
+                        tempByteArr = changeBytesToNetworkOrder(tempByteArr);
+                        byte[] returnByteArr = new byte[4];
+                        returnByteArr[0] = tempByteArr[2];
+                        returnByteArr[1] = tempByteArr[3];
+                        returnByteArr[2] = tempByteArr[0];
+                        returnByteArr[3] = tempByteArr[1];
+
+                        returnValue = BitConverter.ToUInt32(returnByteArr, 0);
                         break;
                     }
                     else
