@@ -28,15 +28,15 @@ namespace TelvaDex.Tests
             Assert.Equal(":010300000001FB\r\n", Encoding.ASCII.GetString(comms.readHoldingRegisterFormat3(1, 0, 1, Holding, true)));
         }
 
-        [Theory]
-        [InlineData(false, new byte[] { 1, 3, 2, 4, 0xD2, 0x3A, 0xD9 }, true)]
-        [InlineData(false, new byte[] { 1, 3, 2, 4, 0xD3, 0x3A, 0xD9 }, false)]
-        [InlineData(true, new byte[] { (byte)':', (byte)'0', (byte)'1', (byte)'0', (byte)'3', (byte)'0', (byte)'2', (byte)'0', (byte)'4', (byte)'D', (byte)'2', (byte)'2', (byte)'4', 13, 10 }, true)]
-        [InlineData(true, new byte[] { (byte)':', (byte)'0', (byte)'1', (byte)'0', (byte)'3', (byte)'0', (byte)'2', (byte)'0', (byte)'4', (byte)'D', (byte)'3', (byte)'2', (byte)'4', 13, 10 }, false)]
-        public void ReplyCheckValue(bool isAscii, byte[] reply, bool good)
+        [Fact]
+        public void ReplyCheckValueInEachFraming()
         {
-            ModbusRTUComms comms = new ModbusRTUComms { IsASCII = isAscii };
-            Assert.Equal(good, comms.checkResponceCrcLrc(reply));
+            ModbusRTUComms rtu = new ModbusRTUComms();
+            Assert.True(rtu.checkResponceCrcLrc(new byte[] { 1, 3, 2, 4, 0xD2, 0x3A, 0xD9 }));
+            Assert.False(rtu.checkResponceCrcLrc(new byte[] { 1, 3, 2, 4, 0xD3, 0x3A, 0xD9 }));
+            ModbusRTUComms ascii = new ModbusRTUComms { IsASCII = true };
+            Assert.True(ascii.checkResponceCrcLrc(Encoding.ASCII.GetBytes(":01030204D224\r\n")));
+            Assert.False(ascii.checkResponceCrcLrc(Encoding.ASCII.GetBytes(":01030204D324\r\n")));
         }
 
         [Fact]

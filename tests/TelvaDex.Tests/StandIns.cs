@@ -20,6 +20,7 @@ namespace TelvaDex.Tests
         public static string RtuPort => Setting("TELVADEX_RTU_PORT");
         public static string AsciiPort => Setting("TELVADEX_ASCII_PORT");
         public static string SparePort => Setting("TELVADEX_SPARE_PORT");
+        public static string SpareDeviceEnd => Setting("TELVADEX_SPARE_DEVICE");
         public static int TcpPort => int.Parse(Setting("TELVADEX_TCP_PORT"));
 
         static string Setting(string name)
@@ -61,7 +62,7 @@ namespace TelvaDex.Tests
     /// </summary>
     sealed class SpareDevice : IDisposable
     {
-        readonly SerialPort _port = new SerialPort(Environment.GetEnvironmentVariable("TELVADEX_SPARE_DEVICE"), 9600, Parity.None, 8, StopBits.One);
+        readonly SerialPort _port = new SerialPort(StandIns.SpareDeviceEnd, 9600, Parity.None, 8, StopBits.One);
         readonly Thread _thread;
         volatile bool _stopped;
 
