@@ -50,6 +50,11 @@ namespace TelvaDex.Example
             for (int second = 0; second < 5; second++)
             {
                 Thread.Sleep(1000);
+                if (service.checkForCommError())
+                {
+                    appLog.writeLogWithTimeStamp("Comm error on " + config.CommPort);
+                    Console.WriteLine("Comm error on " + config.CommPort);
+                }
                 List<string> row = new List<string>();
                 for (int i = 0; i < config.ChannelConfigList.Count; i++)
                 {
