@@ -52,8 +52,9 @@ namespace TelvaDex.Example
                 Thread.Sleep(1000);
                 if (service.checkForCommError())
                 {
-                    appLog.writeLogWithTimeStamp("Comm error on " + config.CommPort);
-                    Console.WriteLine("Comm error on " + config.CommPort);
+                    string portError = "Comm error on " + config.CommPort;
+                    appLog.writeLogWithTimeStamp(portError);
+                    Console.WriteLine(portError);
                 }
                 List<string> row = new List<string>();
                 for (int i = 0; i < config.ChannelConfigList.Count; i++)
