@@ -16,7 +16,8 @@ namespace TelvaDex.Utilities
             {
                 manageFileSize(FilePath);
             }
-            else if (Directory.Exists(Path.GetDirectoryName(FilePath)))
+            // A bare file name has no folder part, so the folder is taken from the full path.
+            else if (Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(FilePath))))
             {
                 File.Create(FilePath).Dispose();
             }
@@ -38,7 +39,7 @@ namespace TelvaDex.Utilities
                 // size is kept.
                 if (FI.Length > 500000)
                 {
-                    String Dir = Path.GetDirectoryName(FilePath);
+                    String Dir = Path.GetDirectoryName(Path.GetFullPath(FilePath));
                     String FileName = Path.GetFileNameWithoutExtension(FilePath);
                     // Archive name is the base name plus a 14-digit local time and always ".txt",
                     // whatever the original extension; "app.log" rotated at 14:30:05 on 2 March

@@ -31,6 +31,26 @@ namespace TelvaDex.Tests
         }
 
         [Fact]
+        public void AppLogTakesABareFileNameInTheCurrentFolder()
+        {
+            string current = Directory.GetCurrentDirectory();
+            string folder = NewFolder();
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                AppLogWriter log = new AppLogWriter("app.log");
+                File.WriteAllText("app.log", new string('x', 500001));
+                log.writeLogWithTimeStamp("after");
+                Assert.Single(Directory.GetFiles(Path.Combine(folder, "Archive")));
+                Assert.EndsWith("> after", File.ReadAllLines(Path.Combine(folder, "app.log")).Single());
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
+        }
+
+        [Fact]
         public void AppLogOverTheLimitIsArchivedOnTheNextWrite()
         {
             string full = Path.Combine(NewFolder(), "app.log");
