@@ -303,9 +303,11 @@ namespace TelvaDex.ModbusRTU
 
             //listen for response from slave
             byte[] receiveBufferArray = new byte[20];
-            // Reads up to 20 bytes. A reply that is only partly received still leaves index 1 in
-            // place once at least 2 bytes have arrived.
-            _serialPort.Read(receiveBufferArray, 0, 20);
+            // Reads up to 20 bytes, reading again until at least 2 have arrived, so that index 1
+            // holds the reply's function code.
+            int received = _serialPort.Read(receiveBufferArray, 0, 20);
+            while (received < 2)
+                received += _serialPort.Read(receiveBufferArray, received, 20 - received);
 
             // An exception reply sets the high bit of the function code (0x86), so it returns
             // false here.

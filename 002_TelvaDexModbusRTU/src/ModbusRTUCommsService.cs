@@ -41,8 +41,8 @@ namespace TelvaDex.ModbusRTU
         private int _interMessageDelay = 500;
 
         /// <summary>
-        /// Binary framing ends with two CRC bytes. The IsAscii setter changes this to one for text
-        /// framing.
+        /// Binary framing ends with two CRC bytes and text framing with the LRC as two hex
+        /// characters (before CR LF), so the IsAscii setter keeps it at two.
         /// </summary>
         private int _numOfCheckBytes = 2;    //for the check bytes LRC or CRC
         /// <summary>
@@ -62,7 +62,7 @@ namespace TelvaDex.ModbusRTU
                 _isAscii = value;
                 if (_isAscii)
                 {
-                    _numOfCheckBytes = 1;
+                    _numOfCheckBytes = 2;
                     _firstBytesLength = 7;
                     _modbusRTUComms.IsASCII = true;
                     // Text replies take two characters per byte, so the reply timeout is longer:
@@ -229,10 +229,12 @@ namespace TelvaDex.ModbusRTU
             _threadingTimerForceStop = true;
             _threadingTimer.Change(-1, -1);
             _waitTimer.Change(-1, -1);
+            _reconnectTimer.Change(-1, -1);
             //cant dispose of comm port until pull thread ends
             Thread.Sleep(1000);
             _threadingTimer.Dispose();
             _waitTimer.Dispose();
+            _reconnectTimer.Dispose();
             _modbusRTUComms.disconnect();
         }
 
@@ -502,9 +504,9 @@ namespace TelvaDex.ModbusRTU
                         NumBytesByteArray[1] = _responseBytes[6];
 
                         _currentFunctionCode = _modbusRTUComms.getBytesFromAscii(FnCode)[0];
-                        // Each data byte arrives as two characters, plus 2 more. Example: a count
-                        // of 4 gives 4 * 2 + 2 = 10 characters after the 7-character header, with
-                        // one check byte added by the caller.
+                        // Each data byte arrives as two characters, plus 2 more for CR LF.
+                        // Example: a count of 4 gives 4 * 2 + 2 = 10 characters after the
+                        // 7-character header, with the two LRC characters added by the caller.
                         _currentNumberOfBytesToRead = (_modbusRTUComms.getBytesFromAscii(NumBytesByteArray)[0] * 2) + 2; //+ (2 Start char + 2 end CRLF)
                     }
                     else
@@ -666,7 +668,8 @@ namespace TelvaDex.ModbusRTU
             _waitTimer.Change(-1, -1);
             _threadingTimer.Change(-1, -1);
             TimeSpan ts = System.DateTime.Now - _waitTimeStart;
-            double timeDiff = Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
+            // Until a register is added, the wait never ends and the timer checks again.
+            double timeDiff = _modbusRegisters.Count == 0 ? double.MaxValue : Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
             double timeElapsed = ts.TotalMilliseconds;
 
             if (timeElapsed >= timeDiff)
@@ -711,6 +714,8 @@ namespace TelvaDex.ModbusRTU
                     //clear the buffer for recieved data before sending next command
                     //clears the buffer of any response data that may have been errounously read from the buffer from the last communication session
                     _responseBytes.Clear();
+                    // The reply to this request is parsed from its own header.
+                    _firstBytesRead = false;
                     // Clears leftovers from an earlier reply so they are not read as the header of
                     // this one.
                     _modbusRTUComms._serialPort.DiscardInBuffer();
@@ -1078,11 +1083,11 @@ namespace TelvaDex.ModbusRTU
         }
 
         /// <summary>
-        /// On little-endian machines, returns the bytes reversed.
+        /// On little-endian machines, returns the bytes reversed, and otherwise the bytes as given.
         /// </summary>
         private byte[] changeBytesToNetworkOrder(byte[] byteArray)
         {
-            byte[] returnByteArray = new byte[byteArray.Length];
+            byte[] returnByteArray = byteArray;
 
             if (BitConverter.IsLittleEndian)
             {

@@ -221,16 +221,18 @@ namespace TelvaDex.ModbusRTU
 
         /// <summary>
         /// The one-second sleep gives a running callback time to finish before the timers are
-        /// disposed. The reconnect timer is not disposed here.
+        /// disposed.
         /// </summary>
         public void stop()
         {
             _threadingTimerForceStop = true;
             _threadingTimer.Change(-1, -1);
             _waitTimer.Change(-1, -1);
+            _reconnectTimer.Change(-1, -1);
             Thread.Sleep(1000);
             _threadingTimer.Dispose();
             _waitTimer.Dispose();
+            _reconnectTimer.Dispose();
             _modbusRTUComms.disconnect();
         }
 
@@ -613,8 +615,9 @@ namespace TelvaDex.ModbusRTU
             _threadingTimer.Change(-1, -1);//stop the 20 ms timer (setup for another 20ms a short time later)
             TimeSpan ts = DateTime.Now - _waitTimeStart;
             // Uses the wait time of the register just read, before the index is advanced. So each
-            // register's wait applies to the gap after it.
-            double waitTime_ms = Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
+            // register's wait applies to the gap after it. Until a register is added, the wait
+            // never ends.
+            double waitTime_ms = _modbusRegisters.Count == 0 ? double.MaxValue : Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
             double res = ts.TotalMilliseconds;
             if (res >= waitTime_ms) // wait time has passed, now send the next modbus read request.
             {
@@ -633,8 +636,9 @@ namespace TelvaDex.ModbusRTU
         }
 
         /// <summary>
-        /// Advances the index with wraparound, clears the reply buffer and both port buffers, then
-        /// sends. Stale bytes from an earlier reply would otherwise be taken as the new header.
+        /// Advances the index with wraparound, clears the header flag, the reply buffer and both port
+        /// buffers, then sends. Stale bytes or a stale header from an earlier reply would otherwise
+        /// be taken for the new one.
         /// </summary>
         private void SendNextReadRegisterRequest()
         {
@@ -654,6 +658,7 @@ namespace TelvaDex.ModbusRTU
                 try
                 {
                     _responseBytes.Clear(); // clear this byte array for the response from the read command next.
+                    _firstBytesRead = false;
                     _modbusRTUComms._serialPort.DiscardInBuffer();
                     _modbusRTUComms._serialPort.DiscardOutBuffer();
                     // RegisterType is passed along, so this also serves input-register reads and
@@ -1003,11 +1008,11 @@ namespace TelvaDex.ModbusRTU
 
         /// <summary>
         /// Returns the bytes in reverse order on little-endian machines. On a big-endian machine it
-        /// returns a zero-filled array of the same length, not the input.
+        /// returns the input as it is.
         /// </summary>
         private byte[] changeBytesToNetworkOrder(byte[] byteArray)  // turns bytes around if we are working with a little endian architecture
         {
-            byte[] returnByteArray = new byte[byteArray.Length];
+            byte[] returnByteArray = byteArray;
             if (BitConverter.IsLittleEndian) // if the PC is Little Endian then we need to turn them around. 
             {
                 returnByteArray = byteArray.Reverse().ToArray();

@@ -46,6 +46,7 @@ namespace TelvaDex.ModbusRTU
         {
             //FunctionCode 4 = Read input registers
             //FunctionCode 3 = Read holding registers
+            //FunctionCode 1 = Read coils
 
             Int16 TIU = TransactionID;
             Int16 PI = ProtocalID;
@@ -91,13 +92,28 @@ namespace TelvaDex.ModbusRTU
             strm.Write(writeBuffer, 0, writeBuffer.Length);
 
             byte[] readBuffer = new byte[ResponseLength];
-            // A single Read may return fewer bytes than asked for. Any unfilled tail stays zero
-            // and is returned as if it were data.
-            strm.Read(readBuffer, 0, readBuffer.Length);
+            readResponse(strm, readBuffer);
 
             MemoryStream connectStrm = new MemoryStream(readBuffer);
 
             return connectStrm.ToArray();
+        }
+
+        /// <summary>
+        /// A reply may arrive in pieces, so this reads until the bytes given by the length field
+        /// (bytes 4-5, counting the bytes after it) are in, or the buffer is full. A connection
+        /// that closes first throws, rather than leave a zero-filled tail to be taken as data.
+        /// </summary>
+        private void readResponse(NetworkStream strm, byte[] readBuffer)
+        {
+            int received = 0;
+            while (received < readBuffer.Length && (received < 6 || received < 6 + (readBuffer[4] << 8 | readBuffer[5])))
+            {
+                int read = strm.Read(readBuffer, received, readBuffer.Length - received);
+                if (read == 0)
+                    throw new IOException("The connection closed before the whole reply arrived.");
+                received += read;
+            }
         }
 
         /// <summary>
@@ -146,7 +162,7 @@ namespace TelvaDex.ModbusRTU
             strm.Write(writeBuffer, 0, writeBuffer.Length);
 
             byte[] readBuffer = new byte[ResponseLength];
-            strm.Read(readBuffer, 0, readBuffer.Length);
+            readResponse(strm, readBuffer);
 
             MemoryStream connectStrm = new MemoryStream(readBuffer);
 
@@ -169,7 +185,7 @@ namespace TelvaDex.ModbusRTU
             strm.Write(writeBuffer, 0, writeBuffer.Length);
 
             byte[] readBuffer = new byte[ResponseLength];
-            strm.Read(readBuffer, 0, readBuffer.Length);
+            readResponse(strm, readBuffer);
 
             MemoryStream connectStrm = new MemoryStream(readBuffer);
 
@@ -196,8 +212,8 @@ namespace TelvaDex.ModbusRTU
             //if coil
             if (RegisterType == ModbusRegisterInfo.ModbusRegisterType.Coil)
             {
-                // Coil maps to function code 2 here.
-                FunctionCode = 2;
+                // Function code 1 reads coils (2 would read discrete inputs).
+                FunctionCode = 1;
             }
             return FunctionCode;
         }

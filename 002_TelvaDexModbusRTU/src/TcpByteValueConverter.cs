@@ -400,12 +400,11 @@ namespace TelvaDex.ModbusRTU
         }
 
         /// <summary>
-        /// Returns a reversed copy on little-endian hosts. Otherwise it returns a zero-filled array
-        /// of the same length, not the input.
+        /// Returns a reversed copy on little-endian hosts. Otherwise it returns the input as it is.
         /// </summary>
         private byte[] changeBytesToNetworkOrder(byte[] byteArray)
         {
-            byte[] returnByteArray = new byte[byteArray.Length];
+            byte[] returnByteArray = byteArray;
             if (BitConverter.IsLittleEndian)
             {
                 returnByteArray = byteArray.Reverse().ToArray();

@@ -62,8 +62,8 @@ namespace TelvaDex.ModbusRTU
         private void _commPortComboBox_SelectedIndexChanged(object sender, EventArgs e)
         {
             // The "+REFRESH+" entry added by PopulateCommPortCombobox re-scans the ports when it
-            // is chosen. SelectedItem is null when the selection is cleared, which throws here.
-            if (_commPortComboBox.SelectedItem.ToString() == "+REFRESH+")
+            // is chosen. SelectedItem is null when the selection is cleared, which is no refresh.
+            if (_commPortComboBox.SelectedItem?.ToString() == "+REFRESH+")
             {
                 PopulateCommPortCombobox(_commPortComboBox);
             }

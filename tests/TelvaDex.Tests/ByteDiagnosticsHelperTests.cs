@@ -34,6 +34,8 @@ namespace TelvaDex.Tests
                 port.Items.Insert(0, "stale");
                 port.SelectedItem = "+REFRESH+";
                 Assert.Equal(ports, Texts(port));
+                port.SelectedIndex = 0;
+                port.SelectedIndex = -1;
 
                 ComboBox onlyParity = new ComboBox();
                 form.Controls.Add(onlyParity);

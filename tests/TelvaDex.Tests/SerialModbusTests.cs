@@ -1,5 +1,6 @@
 using System;
 using System.IO.Ports;
+using System.Text;
 using System.Threading;
 using TelvaDex.ModbusRTU;
 using Xunit;
@@ -26,6 +27,14 @@ namespace TelvaDex.Tests
 
             comms.disconnect();
             Assert.False(comms._serialPort.IsOpen);
+
+            using (new SpareDevice(StandIns.WithCrc(1, 6, 0, 20, 0x03, 0x09), splitAt: 1))
+            {
+                ModbusRTUComms spare = new ModbusRTUComms();
+                spare.connect(new SerialPort(StandIns.SparePort, 9600, Parity.None, 8, StopBits.One));
+                Assert.True(spare.writeHoldingRegister(1, 20, 777));
+                spare.disconnect();
+            }
         }
 
         [Theory]
@@ -92,6 +101,24 @@ namespace TelvaDex.Tests
         }
 
         [Fact]
+        public void ServicesStartedBeforeAnyRegisterPollOnceOneIsAdded()
+        {
+            ModbusRTUCommsService service = new ModbusRTUCommsService();
+            service.start(StandIns.RtuPort, 9600, Parity.None, StopBits.One, 8, false);
+            Thread.Sleep(100);
+            service.addModbusRTUReadRegister("count", 1, 0, Holding, Register.ModbusDataValueType.UInt16, 0, 1, 0, 1, 0);
+            StandIns.WaitFor(() => service.getRegisterValuesUsingIndex(0).registerValue == 1234);
+            service.stop();
+
+            ModbusRTUCommsService2 service2 = new ModbusRTUCommsService2 { _serialPortName = StandIns.RtuPort };
+            service2.start();
+            Thread.Sleep(100);
+            service2.addModbusRTUReadRegister("count", 1, 0, Holding, Register.ModbusDataValueType.UInt16, 0, 1, 0, 1, 0);
+            StandIns.WaitFor(() => service2.getRegisterValuesUsingIndex(0).registerValue == 1234);
+            service2.stop();
+        }
+
+        [Fact]
         public void MissingPortIsACommError()
         {
             ModbusRTUCommsService service = new ModbusRTUCommsService();
@@ -136,6 +163,55 @@ namespace TelvaDex.Tests
                 StandIns.WaitFor(() => service2.getRegisterValuesUsingIndex(0).CommError);
                 service2.stop();
                 Assert.Equal(double.MinValue, service2.getRegisterValuesUsingIndex(0).registerValue);
+            }
+        }
+
+        /// <summary>Waits for 1234 and fails if the register was flagged on the way.</summary>
+        static void ReadsWithoutACommError(Func<ModbusTransferValues> values)
+        {
+            bool commError = false;
+            StandIns.WaitFor(() =>
+            {
+                ModbusTransferValues current = values();
+                commError |= current.CommError;
+                return current.registerValue == 1234;
+            });
+            Assert.False(commError);
+        }
+
+        [Fact]
+        public void ReplyAfterAWrongFunctionCodeIsReadAfresh()
+        {
+            byte[][] replies = { StandIns.WithCrc(1, 0x83, 4), StandIns.WithCrc(1, 3, 2, 4, 0xD2) };
+            using (new SpareDevice(replies))
+            {
+                ModbusRTUCommsService service = new ModbusRTUCommsService();
+                service.addModbusRTUReadRegister("count", 1, 0, Holding, Register.ModbusDataValueType.UInt16, 0, 1, 0, 1, 0);
+                service.start(StandIns.SparePort, 9600, Parity.None, StopBits.One, 8, false);
+                ReadsWithoutACommError(() => service.getRegisterValuesUsingIndex(0));
+                service.stop();
+            }
+            using (new SpareDevice(replies))
+            {
+                ModbusRTUCommsService2 service2 = new ModbusRTUCommsService2 { _serialPortName = StandIns.SparePort };
+                service2.addModbusRTUReadRegister("count", 1, 0, Holding, Register.ModbusDataValueType.UInt16, 0, 1, 0, 1, 0);
+                service2.start();
+                ReadsWithoutACommError(() => service2.getRegisterValuesUsingIndex(0));
+                service2.stop();
+            }
+        }
+
+        [Fact]
+        public void AsciiReplyWhoseLineFeedComesLateIsRead()
+        {
+            using (new SpareDevice(Encoding.ASCII.GetBytes(":01030204D224\r\n"), splitAt: 14, requestLength: 17))
+            {
+                ModbusRTUCommsService service = new ModbusRTUCommsService();
+                service.addModbusRTUReadRegister("count", 1, 0, Holding, Register.ModbusDataValueType.UInt16, 0, 1, 0, 1, 0);
+                service.start(StandIns.SparePort, 9600, Parity.None, StopBits.One, 8, true);
+                StandIns.WaitFor(() => service.getRegisterValuesUsingIndex(0).registerValue == 1234);
+                Assert.Equal(Register.CommErrorType.None, service.getRegisterValuesUsingIndex(0).CommErrorTypeEnum);
+                service.stop();
             }
         }
 

@@ -57,8 +57,10 @@ namespace TelvaDex.Tests
     }
 
     /// <summary>
-    /// The device end of the spare pty pair, answering every 8-byte RTU request with a fixed reply
-    /// that a test builds, for faults the pymodbus device cannot produce.
+    /// The device end of the spare pty pair, answering each request (8 bytes in RTU, 17 in ASCII)
+    /// with replies that a test builds, for faults the pymodbus device cannot produce: the first
+    /// request gets the first reply, and every later one the last. With splitAt above 0, the first
+    /// splitAt bytes of a reply go out 100 ms before the rest.
     /// </summary>
     sealed class SpareDevice : IDisposable
     {
@@ -66,19 +68,31 @@ namespace TelvaDex.Tests
         readonly Thread _thread;
         volatile bool _stopped;
 
-        public SpareDevice(byte[] reply)
+        public SpareDevice(byte[] reply, int splitAt = 0, int requestLength = 8)
+            : this(new[] { reply }, splitAt, requestLength)
+        {
+        }
+
+        public SpareDevice(byte[][] replies, int splitAt = 0, int requestLength = 8)
         {
             _port.Open();
             _port.DiscardInBuffer();
             _thread = new Thread(() =>
             {
-                byte[] request = new byte[8];
+                byte[] request = new byte[requestLength];
+                int answered = 0;
                 while (!_stopped)
                 {
                     if (_port.BytesToRead >= request.Length)
                     {
                         _port.Read(request, 0, request.Length);
-                        _port.Write(reply, 0, reply.Length);
+                        byte[] reply = replies[Math.Min(answered++, replies.Length - 1)];
+                        _port.Write(reply, 0, splitAt > 0 ? splitAt : reply.Length);
+                        if (splitAt > 0)
+                        {
+                            Thread.Sleep(100);
+                            _port.Write(reply, splitAt, reply.Length - splitAt);
+                        }
                     }
                     Thread.Sleep(5);
                 }

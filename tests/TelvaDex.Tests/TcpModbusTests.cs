@@ -35,7 +35,37 @@ namespace TelvaDex.Tests
 
             short on = unchecked((short)0xFF00);
             Assert.Equal(comms.WriteHoldingRegistersFormat(5, 0, 6, 1, 5, 3, on), comms.WriteSingleCoil(5, 0, 6, 1, 5, 3, on, 12));
+            byte[] coil = comms.ReadRegisters(6, 0, 1, 3, 1, 10, Register.ModbusRegisterType.Coil);
+            Assert.Equal(new byte[] { 1, 1, 1 }, coil.Skip(7).ToArray());
             comms.Close();
+        }
+
+        [Fact]
+        public void CommsReadsAReplySplitAcrossSegments()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Thread device = new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    stream.Read(new byte[12], 0, 12);
+                    byte[] reply = TcpReply(0x04, 0xD2);
+                    stream.Write(reply, 0, 5);
+                    Thread.Sleep(100);
+                    stream.Write(reply, 5, reply.Length - 5);
+                    Thread.Sleep(100);
+                }
+            });
+            device.Start();
+
+            ModbusTCPComms comms = new ModbusTCPComms();
+            comms.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            Assert.Equal(1234, RegisterIn(comms.ReadRegisters(1, 0, 1, 0, 1, 15, Holding)));
+            comms.Close();
+            device.Join();
+            listener.Stop();
         }
 
         [Fact]
