@@ -32,6 +32,7 @@ namespace TelvaDex.Tests
             {
                 ModbusRTUComms spare = new ModbusRTUComms();
                 spare.connect(new SerialPort(StandIns.SparePort, 9600, Parity.None, 8, StopBits.One));
+                spare._serialPort.DiscardInBuffer();
                 Assert.True(spare.writeHoldingRegister(1, 20, 777));
                 spare.disconnect();
             }
