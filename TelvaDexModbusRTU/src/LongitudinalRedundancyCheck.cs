@@ -29,7 +29,7 @@ namespace TelvaDex.ModbusRTU
             // Together with the increment below, this gives the two's complement of the sum (0xFF
             // - sum + 1). For example, a sum of 44 gives 212, and 44 + 212 wraps to 0. A sum of 0
             // gives 0xFF, and the increment wraps it back to 0.
-            LRC = (byte)((byte)0xFF - LRC);
+            LRC = (byte)(0xFF - LRC);
             LRC++;
 
             return LRC;

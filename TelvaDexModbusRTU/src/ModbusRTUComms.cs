@@ -51,8 +51,7 @@ namespace TelvaDex.ModbusRTU
         public byte[] readHoldingRegisterFormat(byte deviceAddress, Int16 registerAddress, Int16 registerQuantity, ModbusRegisterInfo.ModbusRegisterType registerType)
         {
             byte[] bufferArray;
-            
-            byte slaveAddress = (byte)deviceAddress;
+
             // Any register type other than InputRegister falls back to function 3 (read holding
             // registers).
             byte functionCode = 3;
@@ -62,17 +61,14 @@ namespace TelvaDex.ModbusRTU
                 functionCode = 4;
  
 
-            Int16 startAddress = (Int16)registerAddress;
-            Int16 readQuantity = (Int16)registerQuantity;
-
             MemoryStream messageBufferMemory = new MemoryStream();
             System.IO.BinaryWriter messageBuffer = new System.IO.BinaryWriter(messageBufferMemory);
-            messageBuffer.Write(slaveAddress);
+            messageBuffer.Write(deviceAddress);
             messageBuffer.Write(functionCode);
             // BinaryWriter writes little-endian, so the value is swapped first to get Modbus
             // big-endian order. For example, 0x0102 goes out as 01 02.
-            messageBuffer.Write(IPAddress.HostToNetworkOrder(startAddress));
-            messageBuffer.Write(IPAddress.HostToNetworkOrder(readQuantity));
+            messageBuffer.Write(IPAddress.HostToNetworkOrder(registerAddress));
+            messageBuffer.Write(IPAddress.HostToNetworkOrder(registerQuantity));
             messageBuffer.Flush();
             messageBufferMemory.Close();
             bufferArray = messageBufferMemory.ToArray();
@@ -85,22 +81,18 @@ namespace TelvaDex.ModbusRTU
         {
             byte[] bufferArray;
 
-            byte slaveAddress = (byte)deviceAddress;
             byte functionCode = 3;
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.HoldingRegister)
                 functionCode = 3;
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.InputRegister)
                 functionCode = 4;
 
-            Int16 startAddress = (Int16)registerAddress;
-            Int16 readQuantity = (Int16)registerQuantity;
-
             MemoryStream messageBufferMemory = new MemoryStream();
             System.IO.BinaryWriter messageBuffer = new System.IO.BinaryWriter(messageBufferMemory);
-            messageBuffer.Write(slaveAddress);
+            messageBuffer.Write(deviceAddress);
             messageBuffer.Write(functionCode);
-            messageBuffer.Write(IPAddress.HostToNetworkOrder(startAddress));
-            messageBuffer.Write(IPAddress.HostToNetworkOrder(readQuantity));
+            messageBuffer.Write(IPAddress.HostToNetworkOrder(registerAddress));
+            messageBuffer.Write(IPAddress.HostToNetworkOrder(registerQuantity));
             messageBuffer.Flush();
             messageBufferMemory.Close();
             bufferArray = messageBufferMemory.ToArray();
@@ -128,7 +120,6 @@ namespace TelvaDex.ModbusRTU
         {
             byte[] bufferArray;
 
-            byte slaveAddress = (byte)deviceAddress;
             byte functionCode = 3;
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.HoldingRegister)
                 functionCode = 3;
@@ -136,15 +127,12 @@ namespace TelvaDex.ModbusRTU
                 functionCode = 4;
 
 
-            Int16 startAddress = (Int16)registerAddress;
-            Int16 readQuantity = (Int16)registerQuantity;
-
             MemoryStream messageBufferMemory = new MemoryStream();
             System.IO.BinaryWriter messageBuffer = new System.IO.BinaryWriter(messageBufferMemory);
-            messageBuffer.Write(slaveAddress);
+            messageBuffer.Write(deviceAddress);
             messageBuffer.Write(functionCode);
-            messageBuffer.Write(IPAddress.HostToNetworkOrder(startAddress));
-            messageBuffer.Write(IPAddress.HostToNetworkOrder(readQuantity));
+            messageBuffer.Write(IPAddress.HostToNetworkOrder(registerAddress));
+            messageBuffer.Write(IPAddress.HostToNetworkOrder(registerQuantity));
             // The array is taken before the check value is written, so the LRC or CRC covers only
             // the 6 message bytes.
             bufferArray = messageBufferMemory.ToArray();
@@ -256,21 +244,17 @@ namespace TelvaDex.ModbusRTU
         /// <summary>
         /// write holding register methods
         /// </summary>
-        private byte[] writeHoldingRegisterFormat(byte SlaveAddress, Int16 registerAddress, Int16 Value)
+        private byte[] writeHoldingRegisterFormat(byte slaveAddress, Int16 registerAddress, Int16 Value)
         {
-            byte slaveAddress = (byte)SlaveAddress;
             // Function 6 writes a single register. A normal reply echoes the request.
             byte functionCode = 6;
-
-            Int16 startAddress = (Int16)registerAddress;
-            Int16 dataValue = (Int16)Value;
 
             MemoryStream messageBufferMemory = new MemoryStream();
             System.IO.BinaryWriter messageBuffer = new System.IO.BinaryWriter(messageBufferMemory);
             messageBuffer.Write(slaveAddress);
             messageBuffer.Write(functionCode);
-            messageBuffer.Write(IPAddress.HostToNetworkOrder(startAddress));
-            messageBuffer.Write(IPAddress.HostToNetworkOrder(dataValue));
+            messageBuffer.Write(IPAddress.HostToNetworkOrder(registerAddress));
+            messageBuffer.Write(IPAddress.HostToNetworkOrder(Value));
             messageBuffer.Flush();
 
             return messageBufferMemory.ToArray();
@@ -284,8 +268,6 @@ namespace TelvaDex.ModbusRTU
             CyclicalRedundancyCheck crc = new CyclicalRedundancyCheck();
             byte[] checkValue = crc.CalculateCRC(bufferArray);
 
-            byte[] packet = bufferArray;
-
             MemoryStream messageBufferMemory = new MemoryStream();
             System.IO.BinaryWriter messageBuffer = new System.IO.BinaryWriter(messageBufferMemory);
 
@@ -297,7 +279,7 @@ namespace TelvaDex.ModbusRTU
                 messageBuffer.Write(crcByte);
 
             //send bytes
-            packet = messageBufferMemory.ToArray();
+            byte[] packet = messageBufferMemory.ToArray();
             messageBuffer.Flush();
             _serialPort.Write(packet, 0, packet.Length);
 
@@ -311,7 +293,7 @@ namespace TelvaDex.ModbusRTU
 
             // An exception reply sets the high bit of the function code (0x86), so it returns
             // false here.
-            if (receiveBufferArray[1] == (byte)6)//check function code matches
+            if (receiveBufferArray[1] == 6)//check function code matches
                return true;
             else
                 return false;
@@ -443,7 +425,6 @@ namespace TelvaDex.ModbusRTU
     {
         public byte[] CalculateCRC(byte[] ByteArray)
         {
-            byte[] outputArray = ByteArray;
             int index = 0;
             UInt16 CRC_Value = 0xFFFF;
             bool lsb = false;
@@ -452,9 +433,9 @@ namespace TelvaDex.ModbusRTU
             int J;
             UInt16 CRC_Check;
 
-            while (index <= outputArray.Length - 1)
+            while (index <= ByteArray.Length - 1)
             {
-                xb = outputArray[index];
+                xb = ByteArray[index];
                 bit = BitConverter.GetBytes(CRC_Value);
                 // Each message byte is XORed into the low byte of the running CRC before its 8
                 // shift steps.
@@ -467,7 +448,7 @@ namespace TelvaDex.ModbusRTU
                     bit = BitConverter.GetBytes(CRC_Value);
                     // The bit that is about to be shifted out decides whether the polynomial is
                     // applied.
-                    lsb = this.GetBit((byte)bit[0], 0);
+                    lsb = this.GetBit(bit[0], 0);
 
                     CRC_Value = (UInt16)(CRC_Value >> 1);
                     if (lsb == true)

@@ -513,8 +513,8 @@ namespace TelvaDex.ModbusRTU
                     {
                         // Binary layout: byte 0 is the address, byte 1 the function code, byte 2
                         // the number of data bytes that follow.
-                        _currentNumberOfBytesToRead = (int)_responseBytes[2];
-                        _currentFunctionCode = (int)_responseBytes[1];
+                        _currentNumberOfBytesToRead = _responseBytes[2];
+                        _currentFunctionCode = _responseBytes[1];
                     }
 
                 }

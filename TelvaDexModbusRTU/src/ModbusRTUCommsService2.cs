@@ -482,7 +482,7 @@ namespace TelvaDex.ModbusRTU
                 byte[] bytes = _modbusRTUComms.receiveFirstBytes(bytesToCheck);
                 // Copies only the number of bytes the comms object reports as read, not the whole
                 // returned array.
-                for (int _i = _modbusRTUComms._bytesRead, i = 0; i < _i; i++)
+                for (int i = 0; i < _modbusRTUComms._bytesRead; i++)
                 {
                     _responseBytes.Add(bytes[i]);  // they are in the right order
                 }

@@ -18,10 +18,9 @@ namespace TelvaDex.ModbusRTU
         {
             //have to put this in the try statement so the
             //exception can be caught
-            int port = Port;
             try
             {
-                _client = new TcpClient(address, port);
+                _client = new TcpClient(address, Port);
             }
             catch
             {
@@ -48,15 +47,10 @@ namespace TelvaDex.ModbusRTU
             //FunctionCode 3 = Read holding registers
             //FunctionCode 1 = Read coils
 
-            Int16 TIU = TransactionID;
-            Int16 PI = ProtocalID;
             // The length counts the bytes after this field: unit id 1 + function code 1 + start
             // address 2 + quantity 2 = 6.
-            Int16 L = 6;
-            Byte UI = UnitID;
-            Byte FC = getFunctionCode(RegisterType);
-            Int16 SA = StartAddress;
-            Int16 RQ = RegisterQty;
+            Int16 Length = 6;
+            Byte FunctionCode = getFunctionCode(RegisterType);
 
             //record the data in a stream
             MemoryStream strm = new MemoryStream();
@@ -64,13 +58,13 @@ namespace TelvaDex.ModbusRTU
 
             // HostToNetworkOrder makes each Int16 big-endian, as Modbus TCP expects. Single bytes
             // need no swap.
-            writer.Write(IPAddress.HostToNetworkOrder(TIU));
-            writer.Write(IPAddress.HostToNetworkOrder(PI));
-            writer.Write(IPAddress.HostToNetworkOrder(L));
-            writer.Write(UI);
-            writer.Write(FC);
-            writer.Write(IPAddress.HostToNetworkOrder(SA));
-            writer.Write(IPAddress.HostToNetworkOrder(RQ));
+            writer.Write(IPAddress.HostToNetworkOrder(TransactionID));
+            writer.Write(IPAddress.HostToNetworkOrder(ProtocalID));
+            writer.Write(IPAddress.HostToNetworkOrder(Length));
+            writer.Write(UnitID);
+            writer.Write(FunctionCode);
+            writer.Write(IPAddress.HostToNetworkOrder(StartAddress));
+            writer.Write(IPAddress.HostToNetworkOrder(RegisterQty));
 
             writer.Flush();
 
@@ -94,9 +88,7 @@ namespace TelvaDex.ModbusRTU
             byte[] readBuffer = new byte[ResponseLength];
             readResponse(strm, readBuffer);
 
-            MemoryStream connectStrm = new MemoryStream(readBuffer);
-
-            return connectStrm.ToArray();
+            return readBuffer;
         }
 
         /// <summary>
@@ -126,25 +118,17 @@ namespace TelvaDex.ModbusRTU
             //FunctionCode 4 = Read input registers
             //FunctionCode 3 = Read holding registers
 
-            Int16 TIU = TransactionID;
-            Int16 PI = ProtocalID;
-            Int16 L = Length;
-            Byte UI = UnitID;
-            Byte FC = FunctionCode;
-            Int16 SA = StartAddress;
-            Int16 RQ = RegisterValues;
-
             //record the data in a stream
             MemoryStream strm = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(strm);
 
-            writer.Write(IPAddress.HostToNetworkOrder(TIU));
-            writer.Write(IPAddress.HostToNetworkOrder(PI));
-            writer.Write(IPAddress.HostToNetworkOrder(L));
-            writer.Write(UI);
-            writer.Write(FC);
-            writer.Write(IPAddress.HostToNetworkOrder(SA));
-            writer.Write(IPAddress.HostToNetworkOrder(RQ));
+            writer.Write(IPAddress.HostToNetworkOrder(TransactionID));
+            writer.Write(IPAddress.HostToNetworkOrder(ProtocalID));
+            writer.Write(IPAddress.HostToNetworkOrder(Length));
+            writer.Write(UnitID);
+            writer.Write(FunctionCode);
+            writer.Write(IPAddress.HostToNetworkOrder(StartAddress));
+            writer.Write(IPAddress.HostToNetworkOrder(RegisterValues));
 
             writer.Flush();
 
@@ -164,9 +148,7 @@ namespace TelvaDex.ModbusRTU
             byte[] readBuffer = new byte[ResponseLength];
             readResponse(strm, readBuffer);
 
-            MemoryStream connectStrm = new MemoryStream(readBuffer);
-
-            return connectStrm.ToArray();
+            return readBuffer;
 
         }
         
@@ -187,9 +169,7 @@ namespace TelvaDex.ModbusRTU
             byte[] readBuffer = new byte[ResponseLength];
             readResponse(strm, readBuffer);
 
-            MemoryStream connectStrm = new MemoryStream(readBuffer);
-
-            return connectStrm.ToArray();
+            return readBuffer;
         }
 
         /// <summary>

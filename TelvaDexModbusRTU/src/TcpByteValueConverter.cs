@@ -147,7 +147,7 @@ namespace TelvaDex.ModbusRTU
                             // Reversing the bytes on a little-endian host turns the big-endian
                             // wire order into the order BitConverter expects.
                             tempByteArr = changeBytesToNetworkOrder(tempByteArr);
-                            returnValue = (double)(BitConverter.ToDouble(tempByteArr, 0));
+                            returnValue = BitConverter.ToDouble(tempByteArr, 0);
                             break;
                         }
                         else

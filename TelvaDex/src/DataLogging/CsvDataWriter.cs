@@ -14,8 +14,7 @@ namespace TelvaDex.DataLogging
             _fileLocation = fileLocation;
             _delimiter = Delimiter;
             _numberofColumns = columnHeadings.Count;
-            List<string> holder = columnHeadings;
-            writeHeadings(holder);
+            writeHeadings(columnHeadings);
         }
 
         public void writeHeadings(List<string> ColumnHeadings)
