@@ -318,14 +318,14 @@ namespace TelvaDex.ModbusRTU
                 //convert to bytes
                byte lrcReceived = getBytesFromAscii(lrcBytes)[0];
 
-               //remove RLC bytes from response
+               //remove LRC bytes from response
 
-               byte[] rLCdMessageBytes = new byte[returnMessage.Length -5];
+               byte[] lrcdMessageBytes = new byte[returnMessage.Length -5];
                for (int i = 0; i < returnMessage.Length -5 ; i++)
                {
-                   rLCdMessageBytes[i] = returnMessage[i + 1];
+                   lrcdMessageBytes[i] = returnMessage[i + 1];
                }
-               byte[] asciiDecoded = getBytesFromAscii(rLCdMessageBytes);
+               byte[] asciiDecoded = getBytesFromAscii(lrcdMessageBytes);
                //apply LRC calc to message bytes
                LongitudinalRedundancyCheck lrc = new LongitudinalRedundancyCheck();
                byte lrcCalculated = lrc.calculateLRC(asciiDecoded);

@@ -37,7 +37,7 @@ namespace TelvaDex.ModbusRTU
         private object _commErrorObject = new object();
         private bool _commError = true;
         public bool _isAscii = false;
-        private object _filedReadAttemptsObject = new object();
+        private object _failedReadAttemptsObject = new object();
         private int _interMessageDelay = 500;
 
         /// <summary>
@@ -311,7 +311,7 @@ namespace TelvaDex.ModbusRTU
             //  the timer is restarted at the end of the after reading the value
             _threadingTimer.Change(-1, -1);
 
-            bool validDataResponse = false;  //issue with response
+            bool messageBytesReadError = false;  //issue with response
 
             // More than 3 failed attempts flags a comm error and starts reconnecting every second.
             // Nothing is read on this tick and the read timer stays off.
@@ -369,7 +369,7 @@ namespace TelvaDex.ModbusRTU
 
                         if (_currentFunctionCode != checkRetFunctionCode)
                         {
-                            validDataResponse = true;
+                            messageBytesReadError = true;
                             _modbusRegisters[_currentRegisterCount].ModbusRegisterErrorType = ModbusRegisterInfo.CommErrorType.InvalidReturnFunctionCode;
                         }
                     }
@@ -380,7 +380,7 @@ namespace TelvaDex.ModbusRTU
                 //  subtract the number of bytes that have been copied to the response List
                 //  file bytes have been copied 
                 //      this is done after the number of bytes is identified above
-                if (bytesInBuffer >= (_currentNumberOfBytesToRead + _numOfCheckBytes) - (_responseBytes.Count - _firstBytesLength) && _firstBytesRead && !validDataResponse)
+                if (bytesInBuffer >= (_currentNumberOfBytesToRead + _numOfCheckBytes) - (_responseBytes.Count - _firstBytesLength) && _firstBytesRead && !messageBytesReadError)
                 {
                     try
                     {
@@ -396,7 +396,7 @@ namespace TelvaDex.ModbusRTU
 
                     }
                 }
-                else if (!validDataResponse)
+                else if (!messageBytesReadError)
                 {
                     // The timeout is measured from the time the request was sent, not from the
                     // last byte received.
@@ -444,7 +444,7 @@ namespace TelvaDex.ModbusRTU
 
 
                 }
-                else if (validDataResponse)
+                else if (messageBytesReadError)
                 {
                     //restart data read with next Holding Register
                     _failedReadAttempts++;
@@ -669,10 +669,10 @@ namespace TelvaDex.ModbusRTU
             _threadingTimer.Change(-1, -1);
             TimeSpan ts = System.DateTime.Now - _waitTimeStart;
             // Until a register is added, the wait never ends and the timer checks again.
-            double timeDiff = _modbusRegisters.Count == 0 ? double.MaxValue : Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
+            double waitTime_ms = _modbusRegisters.Count == 0 ? double.MaxValue : Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
             double timeElapsed = ts.TotalMilliseconds;
 
-            if (timeElapsed >= timeDiff)
+            if (timeElapsed >= waitTime_ms)
             {
                 SendNextReadRegisterRequest();
 
@@ -817,8 +817,8 @@ namespace TelvaDex.ModbusRTU
                     if (tmpReturnedBytes.Length >= 1)
                     {
                         // Any nonzero first byte gives 1.0, a zero byte gives 0.0.
-                        bool tempDouble = BitConverter.ToBoolean(tmpReturnedBytes, 0);
-                        returnValue = Convert.ToDouble(tempDouble);
+                        bool value = BitConverter.ToBoolean(tmpReturnedBytes, 0);
+                        returnValue = Convert.ToDouble(value);
                     }
                     else
                     {
@@ -830,8 +830,8 @@ namespace TelvaDex.ModbusRTU
                 {
                     if (tmpReturnedBytes.Length >= 1)
                     {
-                        byte tempDouble = tmpReturnedBytes[0];
-                        returnValue = Convert.ToDouble(tempDouble);
+                        byte value = tmpReturnedBytes[0];
+                        returnValue = Convert.ToDouble(value);
                     }
                     else
                     {

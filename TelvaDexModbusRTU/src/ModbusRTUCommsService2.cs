@@ -35,7 +35,7 @@ namespace TelvaDex.ModbusRTU
         /// poll.
         /// </summary>
         private int _failedReadAttempts = 0;
-        private object _filedReadAttemptsObject = new object();
+        private object _failedReadAttemptsObject = new object();
         public ModbusRTUComms _modbusRTUComms = new ModbusRTUComms();
         public List<ModbusRegisterInfo> _modbusRegisters = new List<ModbusRegisterInfo>();
         public object _modbusRegistersLockObject = new object();
@@ -365,11 +365,11 @@ namespace TelvaDex.ModbusRTU
                 {
                     _firstBytesRead = true;
                     // check function code is correct
-                    int _checkFunctionCode = 4;
+                    int checkRetFunctionCode = 4;
                     if (_modbusRegisters[_currentRegisterCount].RegisterType == ModbusRegisterInfo.ModbusRegisterType.HoldingRegister)
-                        _checkFunctionCode = 3;
+                        checkRetFunctionCode = 3;
 
-                    if (_currentFunctionCode != _checkFunctionCode)
+                    if (_currentFunctionCode != checkRetFunctionCode)
                     {
                         messageBytesReadError = true;
                         _modbusRegisters[_currentRegisterCount].ModbusRegisterErrorType = ModbusRegisterInfo.CommErrorType.InvalidReturnFunctionCode;
@@ -406,12 +406,12 @@ namespace TelvaDex.ModbusRTU
 
 
                 TimeSpan ts = DateTime.Now - _lastSent;
-                double res = ts.TotalMilliseconds;
+                double timeDiff = ts.TotalMilliseconds;
 
                 // Timeout counts toward both the link failure count and the register's own error
                 // count. The register is flagged and zeroed only after MaxErrorCount is exceeded,
                 // and its counter is then reset.
-                if (res > 500) // 500 ms have passed and data has not arrived. Response did not arrive. " Comm Timeout exceeded"
+                if (timeDiff > 500) // 500 ms have passed and data has not arrived. Response did not arrive. " Comm Timeout exceeded"
                 {
                     _modbusRegisters[_currentRegisterCount].ModbusRegisterErrorType = ModbusRegisterInfo.CommErrorType.CommTimeoutExceeded;
                     _failedReadAttempts++; // if this gets to 4 close the port, try to re connect
@@ -618,8 +618,8 @@ namespace TelvaDex.ModbusRTU
             // register's wait applies to the gap after it. Until a register is added, the wait
             // never ends.
             double waitTime_ms = _modbusRegisters.Count == 0 ? double.MaxValue : Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
-            double res = ts.TotalMilliseconds;
-            if (res >= waitTime_ms) // wait time has passed, now send the next modbus read request.
+            double timeElapsed = ts.TotalMilliseconds;
+            if (timeElapsed >= waitTime_ms) // wait time has passed, now send the next modbus read request.
             {
                 SendNextReadRegisterRequest();
 
