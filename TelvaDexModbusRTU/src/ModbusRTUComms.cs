@@ -503,7 +503,7 @@ namespace TelvaDex.ModbusRTU
         public int numberOfAsciiChars { get; set; }
 
         /// <summary>
-        /// Presumably used to scale the raw register value; this class does not apply it.
+        /// Kept for scaling the raw register value; nothing in this library applies it.
         /// </summary>
         public double ScaleOffset;
         public double ScaleFactor;

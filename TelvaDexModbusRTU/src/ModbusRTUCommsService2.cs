@@ -40,7 +40,7 @@ namespace TelvaDex.ModbusRTU
         public List<ModbusRegisterInfo> _modbusRegisters = new List<ModbusRegisterInfo>();
         public object _modbusRegistersLockObject = new object();
         /// <summary>
-        /// Not used by the code shown here.
+        /// Not used.
         /// </summary>
         private byte[] _firstThreeBytes = new byte[3];
         /// <summary>

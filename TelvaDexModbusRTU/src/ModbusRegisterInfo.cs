@@ -23,7 +23,7 @@ namespace TelvaDex.ModbusRTU
         public int readErrorCount;
         
         /// <summary>
-        /// MaxErrorCount is not read by the polling loop.
+        /// The serial services flag a register in error once its readErrorCount goes above this.
         /// </summary>
         public readonly int MaxErrorCount = 3;
         public int UpdateCount { get; set; }
